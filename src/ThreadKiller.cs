@@ -108,13 +108,14 @@ namespace Torrimex.Navsuite.Common
             if (threadToJoin == null || threadToJoin.IsAlive == false) return true;
 
             bool joined = true;
+            Thread thisThread = Thread.CurrentThread;
+            ThreadPriority currPrio = thisThread.Priority;
+            bool swappedPriorities = false;
             try
             {
-                Thread thisThread = Thread.CurrentThread;
-                ThreadPriority currPrio = thisThread.Priority;
                 ThreadPriority threadPrio = threadToJoin.Priority;
 
-                bool swappedPriorities = currPrio < threadPrio;
+                swappedPriorities = currPrio < threadPrio;
                 if (swappedPriorities == true) thisThread.Priority = threadPrio;
                 
                 // wait for thread to terminate
@@ -144,7 +145,8 @@ namespace Torrimex.Navsuite.Common
             }
             catch
             {
-                return true;
+                if (swappedPriorities == true) thisThread.Priority = currPrio;
+                return threadToJoin.IsAlive == false;
             }
         }
 
