@@ -121,8 +121,8 @@ namespace Torrimex.Navsuite.Common
                 // wait for thread to terminate
                 DateTime timerStart = DateTime.Now;
 
-                // -1 is the infinite timeout, so the wait never gives up and joined stays true.
-                if(millisecondsTimeout == -1)
+                // An infinite timeout never gives up, so joined stays true.
+                if(millisecondsTimeout == Timeout.Infinite)
                 {
                     threadToJoin.Join(); // wait indefinitely
                 }
